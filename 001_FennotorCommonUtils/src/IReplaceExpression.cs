@@ -1,0 +1,10 @@
+namespace Fennotor.Common.Utils
+{
+    /// <summary>
+    /// Contract for one substitution step; Replacer feeds each result into the next.
+    /// </summary>
+    public interface IReplaceExpression
+    {
+        string Replace(string input);
+    }
+}

@@ -1,0 +1,74 @@
+using System.Data.SqlClient;
+
+namespace Fennotor.Interop.UniV3.UserConnections
+{
+    /// <summary>
+    /// This class provides a simple way to read or update Univers number series table.
+    /// </summary>
+    public class NumberSeries
+    {
+        private int ID;
+        public IUniClientConnection Connection { get; set; }
+        public string TableName { get; set; }
+
+        public int GroupID { get; set; }
+        public int RegistryID { get; set; }
+        public int TaskID { get; set; }
+
+        public NumberSeries() { }
+
+        public NumberSeries(IUniClientConnection connection, string tableName, int groupId = 0, int registryId = 0, int taskId = 0)
+            : this()
+        {
+            Connection = connection;
+            TableName = tableName;
+            GroupID = groupId;
+            RegistryID = registryId;
+            TaskID = taskId;
+            Setup();
+        }
+        /// <summary>
+        /// Sets the row to be used by the rest of the implementation. Thereby, primarily the method GetNext is used after the setup.
+        /// </summary>
+        public void Setup()
+        {
+            // Only the default series (StandardSerie non-zero) for the given group, registry and
+            // task is chosen.
+            string sql = string.Format("SELECT ID FROM {0} WHERE GruppeID = @1 AND RegisterID = @2 AND OppgaveID = @3", TableName);
+            int id = Connection.GetSQLDefault<int>(sql + " AND ISNULL(StandardSerie,0) <> 0", -1, GroupID, RegistryID, TaskID);
+            // If no row matches, ID stays at its previous value, 0 for a new instance, and later
+            // calls work against that ID.
+            if (id > 0)
+            {
+                ID = id;
+            }
+        }
+        /// <summary>
+        /// Gives a preview of the next number in the series without updating.
+        /// </summary>
+        /// <returns>-1 if no number exist</returns>
+        public int PeekNext()
+        {
+            // The value is returned as is; -1 is only returned when the row is missing or Neste is
+            // NULL.
+            return Connection.GetSQLDefault<int>("SELECT Neste FROM " + TableName + " WHERE ID = @1", -1, ID);
+        }
+
+        /// <summary>
+        /// Gets the next number in the series. Thereby the number is incremented.
+        /// </summary>
+        /// <returns>-1 if no number exist</returns>
+        public int GetNext()
+        {
+            // The read and the update are separate statements with no lock, so concurrent callers
+            // can get the same number. A missing row gives -1, and -1 + 1 = 0 is written, which
+            // affects no rows, so -1 is returned.
+            int out1 = PeekNext();
+            if (Connection.Execute("UPDATE " + TableName + " SET Neste = @2 WHERE ID = @1", ID, out1 + 1) > 0)
+            {
+                return out1;
+            }
+            return -1;
+        }
+    }
+}
