@@ -220,7 +220,7 @@ namespace Fennotor.Interop.UniV3.UserConnections
         }
         public virtual T GetSQLEx<T>(string text, T defaultValue, object[] parameters = null)
         {
-            return (T)GetSQLEx(text, defaultValue, parameters);
+            return (T)GetSQLEx(text, (object)defaultValue, parameters);
         }
         public virtual object GetSQL(string text, params object[] parameters)
         {
