@@ -80,7 +80,7 @@ namespace Fennotor.Interop.UniV3.UserConnections
                // An empty result is not stored.
                if (UserName.Length > 0)
                {
-                  US.RemoeProp("User_Name");
+                  US.RemoveProp("User_Name");
                   US.AddProp(UserName, "User_Name");
                }
             }
