@@ -5,5 +5,6 @@ namespace Fennotor.Interop.UniV3.UserConnections
     /// </summary>
     public interface IUniClientConnection : IClientConnection
     {
+        string GetLayout(string name, string type, int userMode = -1, int branchType = -1);
     }
 }
