@@ -290,10 +290,12 @@ class Session
         }
     }
 
-    // db..table and db.dbo.table name a table of another database; TOP n is LIMIT n; ISNULL is IFNULL.
+    // db..table and db.dbo.table name a table of another database, dbo.table one of the current;
+    // TOP n is LIMIT n; ISNULL is IFNULL.
     static string Rewrite(string sql)
     {
         sql = Regex.Replace(sql, @"(\w|\])\.(dbo|\[dbo\])?\.(?=[\w\[])", "$1.", RegexOptions.IgnoreCase);
+        sql = Regex.Replace(sql, @"(?<![\w\].])(dbo|\[dbo\])\.(?=[\w\[])", "", RegexOptions.IgnoreCase);
         sql = Regex.Replace(sql, @"\bISNULL\s*\(", "IFNULL(", RegexOptions.IgnoreCase);
         var top = Regex.Match(sql, @"\bTOP\s*\(?\s*(\d+)\s*\)?", RegexOptions.IgnoreCase);
         if (top.Success)
