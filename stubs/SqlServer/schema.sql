@@ -31,3 +31,14 @@ CREATE DATABASE unit_1_2026;
 
 CREATE USER IF NOT EXISTS 'uni'@'%' IDENTIFIED BY 'uni';
 GRANT ALL ON *.* TO 'uni'@'%';
+
+-- The example's rows (example/Program.cs).
+INSERT INTO uniadmin.adm_Client VALUES (1, 2025), (1, 2026);
+INSERT INTO uniadmin.adm_User VALUES (1, 'Example user');
+INSERT INTO uni_1.tl_Employee VALUES (100, 1, 1);
+INSERT INTO uni_1.NumberSeries VALUES (1, 0, 0, 0, 1, 1000);
+INSERT INTO unit_1.MessageTypes VALUES (1, 'Hours');
+INSERT INTO unit_1.Import_Message VALUES
+    (1, 1, '<Import_TransMain><EmployeeNumber>100</EmployeeNumber><Date>2026-12-03T00:00:00</Date><Hours>4</Hours><Text>from a message</Text></Import_TransMain>'),
+    (2, 1, 'not an hours row');
+INSERT INTO unit_1.Import_TransMain VALUES (1, 100, '2026-12-01', 7.5, 'valid'), (2, 999, '2026-12-02', 2, 'unknown employee');
