@@ -4,7 +4,7 @@
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 port=${SQLSERVER_PORT:-1433}
-if ! dpkg -s mariadb-server >/dev/null 2>&1; then
+if ! command -v mariadbd-safe >/dev/null; then
     apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y mariadb-server
 fi
 if ! mariadb-admin ping --silent >/dev/null 2>&1; then
