@@ -219,5 +219,8 @@ public class CommonUtilsTests
         Assert.True(badFrom(new Person { ID = -5 }));
         Assert.False(badFrom(new Person { ID = 5 }));
         Assert.Null(WhereUtils.MakeBetween((Person p) => p.ID, null, null));
+        var people = new[] { new Person { Age = 30 }, new Person { Age = null }, new Person { Age = 12 } };
+        var ages = people.Where(WhereUtils.MakeBetween<Person, int?>(p => p.Age, null, 20).Compile()).ToList();
+        Assert.Equal(new int?[] { 12 }, ages.Select(p => p.Age));
     }
 }

@@ -142,14 +142,14 @@ namespace Fennotor.Common.Utils
             {
                 // The bound is converted to TValue so that the comparison operands share one type.
                 // Conversion errors other than FormatException still propagate.
-                fromConstant = from == null ? null : Expression.Constant(from.To<TValue>());
+                fromConstant = from == null ? null : Expression.Constant(from.To<TValue>(), typeof(TValue));
             }
             catch (FormatException)
             {
             }
             try
             {
-                toConstant = to == null ? null : Expression.Constant(to.To<TValue>());
+                toConstant = to == null ? null : Expression.Constant(to.To<TValue>(), typeof(TValue));
             }
             catch (FormatException)
             {
