@@ -31,20 +31,32 @@ public class ImportTests
     public void MessageImportTurnsGoodMessagesIntoHoursAndKeepsBadOnes()
     {
         var hours = SerializeUtils.ToXmlString(new Import_TransMain { ID = 99, EmployeeNumber = 7, Date = new DateTime(2026, 12, 1), Hours = 7.5m, Text = "from message" });
-        Server.Run("DELETE FROM unit_1..Import_Message", "DELETE FROM unit_1..Import_TransMain", "INSERT INTO unit_1..Import_TransMain (ID) VALUES (4)");
+        var blank = SerializeUtils.ToXmlString(new Import_TransMain { EmployeeNumber = 7, Date = new DateTime(2026, 12, 2) });
+        Server.Run("DELETE FROM unit_1..Import_Message", "DELETE FROM unit_1..Import_TransMain", "INSERT INTO unit_1..Import_TransMain (ID) VALUES (4)",
+            "DELETE FROM uni_1..tl_Employee", "INSERT INTO uni_1..tl_Employee VALUES (7, 1, 0)");
         var connection = Connect();
-        connection.Execute("INSERT INTO t..Import_Message VALUES (1, 1, @1), (2, 1, 'not xml')", hours);
+        connection.Execute("INSERT INTO t..Import_Message VALUES (1, 1, @1), (2, 1, 'not xml'), (3, 1, @2), (4, 1, NULL)", hours, blank);
         var import = new MessageImport(connection);
         import.ReloadData();
-        Assert.Equal(2, import.CurrentData.Count);
+        Assert.Equal(4, import.CurrentData.Count);
         import.Import();
 
-        var bad = import.CurrentData.Single();
-        Assert.Equal(2, bad.ID);
-        Assert.IsType<System.IO.InvalidDataException>(bad.ImportException);
-        Assert.Equal(new[] { 2 }, connection.GetList<int>("SELECT ID FROM t..Import_Message"));
+        Assert.Equal(new[] { 2, 4 }, import.CurrentData.Select(x => x.ID));
+        Assert.IsType<System.IO.InvalidDataException>(import.CurrentData[0].ImportException);
+        Assert.NotNull(import.CurrentData[1].ImportException);
+        Assert.Equal(new[] { 2, 4 }, connection.GetList<int>("SELECT ID FROM t..Import_Message ORDER BY ID"));
         var row = connection.GetDict("SELECT * FROM t..Import_TransMain WHERE Text = 'from message'");
         Assert.Equal(new object[] { 5, 7, new DateTime(2026, 12, 1), 7.5m }, new[] { row["ID"], row["EmployeeNumber"], row["Date"], row["Hours"] });
+
+        // Rows with NULL cells load; the one without Hours stays, as does the empty row 4.
+        var trans = new TransImport(connection);
+        trans.ReloadData();
+        var withoutHours = trans.CurrentData.Single(x => x.ID == 6);
+        Assert.Null(withoutHours.Text);
+        Assert.False(trans.ValidateCell("Hours", withoutHours));
+        trans.Import();
+        Assert.Equal(new[] { 4, 6 }, trans.CurrentData.Select(x => x.ID));
+        Assert.Equal(new[] { 4, 6 }, connection.GetList<int>("SELECT ID FROM t..Import_TransMain ORDER BY ID"));
     }
 
     [Fact]
