@@ -32,6 +32,7 @@ public class ConnectionTests
         Assert.True(connection.IsConnected);
         Assert.True(connection.IsWorking);
         Assert.Contains("Tests", connection.ConnectionString);
+        Assert.Equal(new DateTime(2026, 12, 31), connection.GetSQL<DateTime>("SELECT CAST('31.12.2026' AS datetime)"));
         connection.Close();
         Assert.False(connection.IsConnected);
     }
@@ -54,6 +55,7 @@ public class ConnectionTests
         Assert.Equal(1, connection.Execute("UPDATE adm_User SET Name = @2 WHERE ID = @1", 2, "Bob"));
         Assert.Equal("Bob", connection.GetSQL("SELECT Name FROM adm_User WHERE ID = @1", 2));
         Assert.Equal(2, connection.GetSQL<int>("SELECT ID FROM adm_User WHERE Name = @1", "Bob"));
+        Assert.Equal(2, connection.GetSQL<int>("SELECT COUNT(*) FROM adm_User"));
         Assert.Equal(-1, connection.GetSQLDefault<int>("SELECT ID FROM adm_User WHERE ID = @1", -1, 9));
         Assert.Equal("x", connection.GetSQLDefault("SELECT NULL", "x"));
         Assert.Equal(new[] { 1, 2 }, connection.GetList<int>("SELECT ID FROM adm_User WHERE ID >= @1 ORDER BY ID", 1));
@@ -116,6 +118,8 @@ public class ConnectionTests
             client.Replacer.ReplaceString("SELECT * FROM c.a.x JOIN y.b.y JOIN (t.c.z) JOIN ty..w"));
         client.SetDB("ty..");
         Assert.Equal("unit_1_2026", client.GetSQL("SELECT DATABASE()"));
+        var tool = Server.Connect(new ClientConnection { ClientNo = 0, SubModuleID = 0 });
+        Assert.Equal("utool", tool.GetSQL("SELECT DATABASE()"));
     }
 
     [Fact]

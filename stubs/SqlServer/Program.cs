@@ -38,6 +38,8 @@ class Session
     string LoginDatabase = "";
     int PacketSize = 4096;
     long TransactionId;
+    // SET DATEFORMAT: the order of day and month in date literals.
+    string DateFormat = "mdy";
     MemoryStream Out = new MemoryStream();
 
     public Session(TcpClient client)
@@ -127,6 +129,7 @@ class Session
     {
         if (rollback) Run("ROLLBACK");
         if (LoginDatabase != "") Db.ChangeDatabase(LoginDatabase);
+        DateFormat = "mdy";
     }
 
     void PreLogin()
@@ -260,9 +263,11 @@ class Session
     void Batch(string sql, Dictionary<string, object> parameters)
     {
         Console.WriteLine(sql);
-        // Session options of SQL Server that MariaDB has no use for.
-        if (Regex.IsMatch(sql, @"^\s*SET\s+(DATEFORMAT|DATEFIRST)\b", RegexOptions.IgnoreCase))
+        // Session options of SQL Server: DATEFORMAT is kept for Rewrite, DATEFIRST has no use here.
+        var set = Regex.Match(sql, @"^\s*SET\s+(DATEFORMAT\s+(\w+)|DATEFIRST\b)", RegexOptions.IgnoreCase);
+        if (set.Success)
         {
+            if (set.Groups[2].Success) DateFormat = set.Groups[2].Value.ToLowerInvariant();
             Done(0, 0, 0);
             return;
         }
@@ -288,12 +293,20 @@ class Session
             Error(e.Number, 16, e.Message);
             Done(0x02, 0, 0);
         }
+        catch (OverflowException)
+        {
+            Error(8115, 16, "Arithmetic overflow error converting expression to data type int.");
+            Done(0x02, 0, 0);
+        }
     }
 
     // db..table and db.dbo.table name a table of another database, dbo.table one of the current;
-    // TOP n is LIMIT n; ISNULL is IFNULL.
-    static string Rewrite(string sql)
+    // TOP n is LIMIT n; ISNULL is IFNULL; a date literal with the year last is 'yyyy-mm-dd'.
+    string Rewrite(string sql)
     {
+        bool dayFirst = DateFormat.IndexOf('d') < DateFormat.IndexOf('m');
+        sql = Regex.Replace(sql, @"'(\d{1,2})([./-])(\d{1,2})\2(\d{4})(\s+\d{1,2}:\d{2}(:\d{2}(\.\d+)?)?)?'", m =>
+            "'" + m.Groups[4] + "-" + m.Groups[dayFirst ? 3 : 1].Value.PadLeft(2, '0') + "-" + m.Groups[dayFirst ? 1 : 3].Value.PadLeft(2, '0') + m.Groups[5] + "'");
         sql = Regex.Replace(sql, @"(\w|\])\.(dbo|\[dbo\])?\.(?=[\w\[])", "$1.", RegexOptions.IgnoreCase);
         sql = Regex.Replace(sql, @"(?<![\w\].])(dbo|\[dbo\])\.(?=[\w\[])", "", RegexOptions.IgnoreCase);
         sql = Regex.Replace(sql, @"\bISNULL\s*\(", "IFNULL(", RegexOptions.IgnoreCase);
@@ -307,6 +320,11 @@ class Session
     {
         var schema = reader.GetColumnSchema();
         var types = Enumerable.Range(0, reader.FieldCount).Select(reader.GetFieldType).ToArray();
+        // SQL Server types COUNT(*), int arithmetic and SUM of int as int; MariaDB as bigint or
+        // decimal with scale 0. Such a computed column has no table column behind it.
+        for (int i = 0; i < types.Length; i++)
+            if (string.IsNullOrEmpty(schema[i].BaseColumnName) && (types[i] == typeof(long) || types[i] == typeof(decimal) && schema[i].NumericScale == 0))
+                types[i] = typeof(int);
         var meta = new MemoryStream();
         meta.Write(BitConverter.GetBytes((ushort)types.Length));
         for (int i = 0; i < types.Length; i++)
@@ -331,9 +349,19 @@ class Session
         while (reader.Read())
         {
             count++;
-            Out.WriteByte(0xD1);
-            for (int i = 0; i < types.Length; i++)
-                WriteValue(types[i], reader.IsDBNull(i) ? null : reader.GetValue(i), schema[i].NumericScale ?? 0);
+            long start = Out.Length;
+            try
+            {
+                Out.WriteByte(0xD1);
+                for (int i = 0; i < types.Length; i++)
+                    WriteValue(types[i], reader.IsDBNull(i) ? null : reader.GetValue(i), schema[i].NumericScale ?? 0);
+            }
+            catch (OverflowException)
+            {
+                // A value past int's range: the row goes, and Batch answers with the error.
+                Out.SetLength(start);
+                throw;
+            }
         }
         Done(0x11, SelectCmd, count);
     }
@@ -355,7 +383,7 @@ class Session
         if (v is bool b) value = new[] { (byte)(b ? 1 : 0) };
         else if (v is byte by) value = new[] { by };
         else if (v is short || v is sbyte) value = BitConverter.GetBytes(Convert.ToInt16(v));
-        else if (v is int || v is ushort) value = BitConverter.GetBytes(Convert.ToInt32(v));
+        else if (t == typeof(int) || t == typeof(ushort)) value = BitConverter.GetBytes(Convert.ToInt32(v));
         else if (v is float f) value = BitConverter.GetBytes(f);
         else if (v is double d) value = BitConverter.GetBytes(d);
         else if (v is DateTime dt) value = DateTimeBytes(dt);

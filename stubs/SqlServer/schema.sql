@@ -1,7 +1,8 @@
 -- The host's databases in their plainest form, for the SQL Server stand-in (MariaDB):
--- uniadmin, client 1 (c.. uni_1, t.. unit_1) and its years 2025 and 2026 (y.., ty..),
+-- uniadmin, utool (the database of client 0), client 1 (c.. uni_1, t.. unit_1) and its years 2025 and 2026 (y.., ty..),
 -- and the login that the tests and the example use. start.sh loads it afresh.
 DROP DATABASE IF EXISTS uniadmin;
+DROP DATABASE IF EXISTS utool;
 DROP DATABASE IF EXISTS uni_1;
 DROP DATABASE IF EXISTS unit_1;
 DROP DATABASE IF EXISTS uni_1_2025;
@@ -12,6 +13,8 @@ DROP DATABASE IF EXISTS unit_1_2026;
 CREATE DATABASE uniadmin;
 CREATE TABLE uniadmin.adm_Client (Number int, Year smallint);
 CREATE TABLE uniadmin.adm_User (ID int, Name nvarchar(100));
+
+CREATE DATABASE utool;
 
 CREATE DATABASE uni_1;
 CREATE TABLE uni_1.tl_Employee (EmployeeNumber int, adm_UserRef int, LockEmployeeToUser boolean);
