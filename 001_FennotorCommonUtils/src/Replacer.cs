@@ -23,16 +23,18 @@ namespace Fennotor.Common.Utils
 
         public void ReplaceFile(string infile, string outfile)
         {
-            StreamReader r = new StreamReader(infile, Encoding.Default);
-            StreamWriter s = new StreamWriter(outfile, false, Encoding.Default);
-            while (!r.EndOfStream)
+            // Both files are closed, and the output written so far flushed, even when an
+            // expression throws.
+            using (StreamReader r = new StreamReader(infile, Encoding.Default))
+            using (StreamWriter s = new StreamWriter(outfile, false, Encoding.Default))
             {
-                // Each line is rewritten separately, so a pattern spanning a line break never
-                // matches; every output line ends with the writer's newline.
-                s.WriteLine(ReplaceString(r.ReadLine()));
+                while (!r.EndOfStream)
+                {
+                    // Each line is rewritten separately, so a pattern spanning a line break never
+                    // matches; every output line ends with the writer's newline.
+                    s.WriteLine(ReplaceString(r.ReadLine()));
+                }
             }
-            r.Close();
-            s.Close();
         }   
 
     }
