@@ -94,9 +94,10 @@ namespace Fennotor.Interop.UniV3.UserConnections
          {
             try
             {
-               // If the session object lacks this member, the binder throws and -1 is returned
-               // instead.
-               return US.GetProp<int>("module_id", -1);
+               // Read through GetProp above, as the session's GetProp takes its arguments by ref
+               // and is not generic. If the session object lacks GetProp, the binder throws and
+               // -1 is returned instead.
+               return GetProp<int>("module_id", -1);
             }
             catch (RuntimeBinderException)
             {
@@ -116,7 +117,7 @@ namespace Fennotor.Interop.UniV3.UserConnections
          {
             try
             {
-               return US.GetProp<int>("submodule_id", -1);
+               return GetProp<int>("submodule_id", -1);
             }
             catch (RuntimeBinderException)
             {

@@ -18,12 +18,6 @@ namespace Stubs
             return Properties.TryGetValue((string)name, out value) ? value : defaultValue;
         }
 
-        public T GetProp<T>(string name, T defaultValue)
-        {
-            object value;
-            return Properties.TryGetValue(name, out value) ? (T)value : defaultValue;
-        }
-
         public void RemoveProp(string name)
         {
             Properties.Remove(name);
