@@ -118,6 +118,9 @@ public class ConnectionTests
             client.Replacer.ReplaceString("SELECT * FROM c.a.x JOIN y.b.y JOIN (t.c.z) JOIN ty..w"));
         client.SetDB("ty..");
         Assert.Equal("unit_1_2026", client.GetSQL("SELECT DATABASE()"));
+        client.ClientYear = 2025;
+        client.Connect();
+        Assert.Equal("SELECT * FROM uni_1_2025.b.y", client.Replacer.ReplaceString("SELECT * FROM y.b.y"));
         var tool = Server.Connect(new ClientConnection { ClientNo = 0, SubModuleID = 0 });
         Assert.Equal("utool", tool.GetSQL("SELECT DATABASE()"));
     }

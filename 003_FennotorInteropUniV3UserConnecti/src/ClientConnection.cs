@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Fennotor.Common.Utils;
 
 namespace Fennotor.Interop.UniV3.UserConnections
@@ -26,6 +27,8 @@ namespace Fennotor.Interop.UniV3.UserConnections
         public virtual int ModuleID { get; set; }
         public virtual int SubModuleID { get; set; }
 
+        private List<IReplaceExpression> prefixRules = new List<IReplaceExpression>();
+
         public ClientConnection()
             : base()
         {
@@ -53,14 +56,17 @@ namespace Fennotor.Interop.UniV3.UserConnections
             }
             // Rewrites short prefixes into database names. For client 7, year 2 this maps c.x. to
             // uni_7.x., y.x. to uni_7_2.x., t.x. to unit_7.x. and ty.x. to unit_7_2.x. The prefix
-            // must follow the start, whitespace or a bracket.
+            // must follow the start, whitespace or a bracket. The rules of an earlier Connect are
+            // taken out first, so a reconnect rewrites for the current client and year.
+            Replacer.Expressions.RemoveAll(prefixRules.Contains);
+            int firstRule = Replacer.Expressions.Count;
             Replacer.Expressions.Add(new ReplaceRegEx(@"(^|\s|\()(c\.(\w*)\.)", @"$1uni_" + ClientNo + ".$3."));
             Replacer.Expressions.Add(new ReplaceRegEx(@"(^|\s|\()(y\.(\w*)\.)", @"$1uni_" + ClientNo + "_" + ClientYear + ".$3."));
             Replacer.Expressions.Add(new ReplaceRegEx(@"(^|\s|\()(t\.(\w*)\.)", @"$1unit_" + ClientNo + ".$3."));
             Replacer.Expressions.Add(new ReplaceRegEx(@"(^|\s|\()(ty\.(\w*)\.)", @"$1unit_" + ClientNo + "_" + ClientYear + ".$3."));
-            // Removes a trailing "..", so "c.." becomes uni_7 in USE statements. These rules are
-            // added on every Connect, so reconnecting adds duplicates.
+            // Removes a trailing "..", so "c.." becomes uni_7 in USE statements.
             Replacer.Expressions.Add(new ReplaceRegEx(@"(\.\.)(?=\s+|$)", @""));
+            prefixRules = Replacer.Expressions.GetRange(firstRule, Replacer.Expressions.Count - firstRule);
             
             if (ClientNo > 0)
             {
