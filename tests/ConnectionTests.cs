@@ -197,6 +197,8 @@ public class ConnectionTests
         Assert.Equal(-1, client.UpdateOrInsert("tl_TransMain", "ID", 41, new Dictionary<string, object>(), fields));
         Assert.Equal(new object[] { null, 2m }, client.GetList<object>("SELECT Hours FROM tl_TransMain WHERE ID IN (41, 42) ORDER BY ID").Select(x => x is DBNull ? null : x));
         Assert.Equal(3, client.GetList<string>("SELECT Text FROM tl_TransMain WHERE Text = 'b'").Count);
+        Assert.Equal(51, client.UpdateOrInsert("tl_TransMain", "ID", 51, fields, new Dictionary<string, object> { { "Text", "n" }, { "Hours", 3m } }));
+        Assert.Equal("b", client.GetSQL("SELECT Text FROM tl_TransMain WHERE ID = 51"));
     }
 
     [Fact]

@@ -74,9 +74,8 @@ namespace Fennotor.Interop.UniV3.UserConnections.ConnectionExtensions
                 
                 if (newFields != null)
                 {
-                    // Concat keeps duplicates, and the Add calls below throw ArgumentException if
-                    // a key appears in both fields and newFields.
-                    fieldList = fields.Concat(newFields);
+                    // fields come last, so for a key in both, fields' value overrides newFields'.
+                    fieldList = newFields.Concat(fields);
                 }
                 else
                 {
@@ -85,8 +84,8 @@ namespace Fennotor.Interop.UniV3.UserConnections.ConnectionExtensions
                 foreach (var field in fieldList)
                 {
                     var fieldName = "@_F" + field.Key;
-                    fieldsProcessed.Add(fieldName, field.Value);
-                    fieldNames.Add(field.Key, fieldName);
+                    fieldsProcessed[fieldName] = field.Value;
+                    fieldNames[field.Key] = fieldName;
                 }
 
                 if (pkId > 0)
