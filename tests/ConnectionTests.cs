@@ -204,9 +204,10 @@ public class ConnectionTests
     [Fact]
     public void GetListOfMapsColumnsToMembers()
     {
-        Server.Run("DELETE FROM uni_1..tl_TransMain", "INSERT INTO uni_1..tl_TransMain (ID, EmployeeNumber, Hours, Text) VALUES (1, 7, 1.5, 'x')");
-        var item = Server.Client().GetListOf("SELECT ID, EmployeeNumber, Hours, Text FROM tl_TransMain", WithId).Single();
-        Assert.Equal(new object[] { 1, 7, 1.5m, "x" }, new object[] { item.ID, item.EmployeeNumber, item.Hours, item.Text });
+        Server.Run("DELETE FROM uni_1..tl_TransMain", "INSERT INTO uni_1..tl_TransMain (ID, EmployeeNumber, Hours, Text) VALUES (1, 7, 1.5, 'x'), (2, NULL, NULL, NULL)");
+        var items = Server.Client().GetListOf("SELECT ID, EmployeeNumber, Hours, Text FROM tl_TransMain ORDER BY ID", WithId);
+        Assert.Equal(new object[] { 1, 7, 1.5m, "x" }, new object[] { items[0].ID, items[0].EmployeeNumber, items[0].Hours, items[0].Text });
+        Assert.Equal(new object[] { 2, null, null, null }, new object[] { items[1].ID, items[1].EmployeeNumber, items[1].Hours, items[1].Text });
     }
 
     [Fact]

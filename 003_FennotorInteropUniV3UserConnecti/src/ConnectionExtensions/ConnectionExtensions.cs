@@ -149,14 +149,15 @@ namespace Fennotor.Interop.UniV3.UserConnections.ConnectionExtensions
                     if (info is PropertyInfo)
                     {
                         var pi = member.Member as PropertyInfo;
-                        // The raw cell is assigned without conversion, so a DBNull or a column
-                        // type that differs from the member type throws at set time.
-                        sets.Add(new Action<T, DataRow>((T t, DataRow dr) => pi.SetValue(t, dr[mapName], null)));
+                        // A NULL cell sets null, a value-type member's default. Other cells are
+                        // assigned without conversion, so a column type that differs from the
+                        // member type throws at set time.
+                        sets.Add(new Action<T, DataRow>((T t, DataRow dr) => pi.SetValue(t, dr.IsNull(mapName) ? null : dr[mapName], null)));
                     }
                     else if (info is FieldInfo)
                     {
                         var fi = member.Member as FieldInfo;
-                        sets.Add(new Action<T, DataRow>((T t, DataRow dr) => fi.SetValue(t, dr[mapName])));
+                        sets.Add(new Action<T, DataRow>((T t, DataRow dr) => fi.SetValue(t, dr.IsNull(mapName) ? null : dr[mapName])));
                     }
                 }
             }
