@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Data;
 using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
 using Fennotor.Common.Utils;
-using Fennotor.Common.Utils.ObjectExtensions;
 using Fennotor.Interop.UniV3.UserConnections;
 using Fennotor.Interop.UniV3.UserConnections.ConnectionExtensions;
 using Fennotor.Timereg.Data.UniT;
@@ -22,6 +20,11 @@ namespace Fennotor.Timereg.Data.Imports
         public IUniClientConnection Connection { get; set; }
         public ObservableCollection<Import_Message> CurrentData { get; private set; }
 
+        private static Dictionary<string, Expression<Func<Import_Message, object>>> Columns = new Dictionary<string, Expression<Func<Import_Message, object>>>
+        {
+            { "ID", x => x.ID }, { "Type", x => x.Type }, { "Data", x => x.Data }
+        };
+
         public MessageImport(IUniClientConnection connection)
         {
             Connection = connection;
@@ -30,9 +33,7 @@ namespace Fennotor.Timereg.Data.Imports
 
         public void ReloadData()
         {
-            // To<T> reads a NULL cell as null (GetListOf would throw on it).
-            CurrentData = new ObservableCollection<Import_Message>(Connection.ExecuteDataTable("SELECT ID, Type, Data FROM t..Import_Message ORDER BY ID").Rows.Cast<DataRow>()
-                .Select(x => new Import_Message { ID = x["ID"].To<int>(), Type = x["Type"].To<int>(), Data = x["Data"].To<string>() }));
+            CurrentData = (ObservableCollection<Import_Message>)Connection.GetListOf("SELECT ID, Type, Data FROM t..Import_Message ORDER BY ID", Columns, null, () => new ObservableCollection<Import_Message>());
         }
 
         public void Import()
@@ -85,9 +86,8 @@ namespace Fennotor.Timereg.Data.Imports
 
         public void ReloadData()
         {
-            // To<T> reads a NULL cell as null, a blank grid cell (GetListOf would throw on it).
-            CurrentData = new ObservableCollection<Import_TransMain>(Connection.ExecuteDataTable("SELECT ID, EmployeeNumber, Date, Hours, Text FROM t..Import_TransMain ORDER BY ID").Rows.Cast<DataRow>()
-                .Select(x => new Import_TransMain { ID = x["ID"].To<int>(), EmployeeNumber = x["EmployeeNumber"].To<int?>(), Date = x["Date"].To<DateTime?>(), Hours = x["Hours"].To<decimal?>(), Text = x["Text"].To<string>() }));
+            var columns = new Dictionary<string, Expression<Func<Import_TransMain, object>>>(Columns) { { "ID", x => x.ID } };
+            CurrentData = (ObservableCollection<Import_TransMain>)Connection.GetListOf("SELECT ID, EmployeeNumber, Date, Hours, Text FROM t..Import_TransMain ORDER BY ID", columns, null, () => new ObservableCollection<Import_TransMain>());
         }
 
         /// <summary>
