@@ -181,7 +181,7 @@ public class ConnectionTests
     public void SqlWhereChainsConditions()
     {
         var where = SqlWhere.Where("a = 1", "b = 2").Or("c = 3").And("d = 4");
-        Assert.Equal("WHERE (a = 1 AND b = 2) OR (c = 3) AND (d = 4)", where.ToString(true));
+        Assert.Equal("WHERE (((a = 1 AND b = 2)) OR (c = 3)) AND (d = 4)", where.ToString(true));
         Assert.Equal("(a = 1)", SqlWhere.Where("a = 1").ToString(false));
     }
 

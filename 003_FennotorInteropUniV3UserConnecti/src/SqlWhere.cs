@@ -73,10 +73,9 @@ namespace Fennotor.Interop.UniV3.UserConnections
             var sb = new List<string>();
             if (Parent != null)
             {
-                // The parent's text is put in front without brackets, so chains are read left to
-                // right. For example Where("a").Or("b").And("c") gives (a) OR (b) AND (c), and SQL
-                // then binds the AND more tightly.
-                sb.Add(Parent.ToString());
+                // The parent's text is put in front in brackets, so chains are read left to right.
+                // For example Where("a").Or("b").And("c") gives (((a)) OR (b)) AND (c).
+                sb.Add(string.Format("({0})", Parent.ToString()));
             }
             // Empty conditions give "()", which is invalid SQL, so ToString(true) still adds
             // WHERE.
