@@ -146,6 +146,13 @@ public class ConnectionTests
         Assert.Equal(100, series.PeekNext());
         Assert.Equal(100, series.GetNext());
         Assert.Equal(101, series.PeekNext());
+        var other = Server.Connect(new UniClientConnection { ClientNo = 1, ClientYear = -1 });
+        other.BeginTransaction();
+        Assert.Equal(101, new NumberSeries(other, "c..NumberSeries", 4).GetNext());
+        var racing = System.Threading.Tasks.Task.Run(() => series.GetNext());
+        System.Threading.Thread.Sleep(1000);
+        other.CommitTransaction();
+        Assert.NotEqual(101, racing.Result);
         var missing = new NumberSeries(connection, "NumberSeries", 9);
         Assert.Equal(-1, missing.PeekNext());
         Assert.Equal(-1, missing.GetNext());

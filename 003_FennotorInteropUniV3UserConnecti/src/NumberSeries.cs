@@ -60,11 +60,11 @@ namespace Fennotor.Interop.UniV3.UserConnections
         /// <returns>-1 if no number exist</returns>
         public int GetNext()
         {
-            // The read and the update are separate statements with no lock, so concurrent callers
-            // can get the same number. A missing row gives -1, and -1 + 1 = 0 is written, which
-            // affects no rows, so -1 is returned.
+            // The update only takes effect while Neste still holds the number read, so two callers
+            // never get the same number: the one whose update comes second gets -1. A missing row
+            // or a NULL Neste gives -1, which no row holds, so -1 is returned.
             int out1 = PeekNext();
-            if (Connection.Execute("UPDATE " + TableName + " SET Neste = @2 WHERE ID = @1", ID, out1 + 1) > 0)
+            if (Connection.Execute("UPDATE " + TableName + " SET Neste = @2 WHERE ID = @1 AND Neste = @3", ID, out1 + 1, out1) > 0)
             {
                 return out1;
             }
