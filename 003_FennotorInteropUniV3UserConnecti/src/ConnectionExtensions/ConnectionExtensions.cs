@@ -213,8 +213,8 @@ namespace Fennotor.Interop.UniV3.UserConnections.ConnectionExtensions
                 // Each source starts a new transaction on the shared connection; GetCommand
                 // attaches it to every later command.
                 var tran = connection.BeginTransaction();
-                // The savepoint is never rolled back to; the finally block commits even when the
-                // insert throws, and the exception still propagates.
+                // The savepoint is never rolled back to; an insert that throws rolls the source's
+                // transaction back, and the exception still propagates.
                 tran.Save("MassInsert");
                 try
                 {
@@ -251,10 +251,12 @@ namespace Fennotor.Interop.UniV3.UserConnections.ConnectionExtensions
                     // SQL.
                     string sql = string.Format("INSERT INTO {0} ({1}) VALUES ({2})", table, string.Join(",", names), string.Join(",", variables));
                     out1 += connection.ExecuteEx(sql, values.ToArray());
-                }
-                finally
-                {
                     tran.Commit();
+                }
+                catch
+                {
+                    tran.Rollback();
+                    throw;
                 }
             }
             return out1;
