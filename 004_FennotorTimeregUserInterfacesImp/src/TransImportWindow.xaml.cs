@@ -203,10 +203,10 @@ namespace Fennotor.Timereg.UserInterfaces.Imports
 				DataGridCellInfo cell = dataGrid.CurrentCell;
 				FrameworkElement content = cell.Column.GetCellContent( cell.Item );
 				TextBox textBox = content as TextBox;
-				// Non-text columns are left unchanged; the edit started above is not cancelled
-				// here.
+				// Non-text columns are left unchanged, and the edit started above is cancelled.
 				if( textBox == null )
 				{
+					dataGrid.CancelEdit();
 					return;
 				}
 
@@ -264,9 +264,9 @@ namespace Fennotor.Timereg.UserInterfaces.Imports
 						if( e.KeyboardDevice.Modifiers == ( ModifierKeys.Control | ModifierKeys.Alt | ModifierKeys.Shift ) )
 						{
 							Import_Message msg = dg.CurrentItem as Import_Message;
-							// Only rows with message data are handled; others are ignored in
+							// Only messages with an import error are handled; others are ignored in
 							// release builds.
-							if( msg == null || msg.Data == null )
+							if( msg == null || msg.ImportException == null )
 							{
 								Debug.Assert( false );
 								return;
