@@ -288,7 +288,7 @@ namespace Fennotor.Interop.UniV3.UserConnections
             GenerateParametersFromObjectArray(cmd.Parameters, parameters);
             return cmd.ExecuteReader();
         }
-        public virtual SqlDataReader ExecureReader(string text, params object[] parameters)
+        public virtual SqlDataReader ExecuteReader(string text, params object[] parameters)
         {
             return ExecuteReaderEx(text, parameters);
         }
