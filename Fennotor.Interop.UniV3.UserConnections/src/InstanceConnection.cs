@@ -135,8 +135,7 @@ namespace Fennotor.Interop.UniV3.UserConnections
             // The catalog goes through the replacer, so prefixed names like c.. work here, unlike
             // GetEntityConnectionString.
             builder.InitialCatalog = Replacer.ReplaceString(initialCatalog);
-            var out1 = new SqlConnection(builder.ToString());
-            return out1;
+            return new SqlConnection(builder.ToString());
         }
 
         public virtual string GetEntityConnectionString(string initialCatalog, string dataModelName)
@@ -147,8 +146,7 @@ namespace Fennotor.Interop.UniV3.UserConnections
             entityBuilder.Provider = "System.Data.SqlClient";
             entityBuilder.ProviderConnectionString = builder.ToString();
             entityBuilder.Metadata = string.Format("res://*/{0}.csdl|res://*/{0}.ssdl|res://*/{0}.msl", dataModelName);
-            var out1 = entityBuilder.ToString();
-            return out1;
+            return entityBuilder.ToString();
         }
 
         public virtual SqlCommand GetCommand(string text, CommandType commandType = CommandType.Text)
@@ -243,14 +241,14 @@ namespace Fennotor.Interop.UniV3.UserConnections
         {
             using (var reader = ExecuteReaderEx(text, parameters))
             {
-                var out1 = new List<T>();
+                var list = new List<T>();
                 while (reader.Read())
                 {
                     // Only the first column is read, with an unboxing cast; a NULL cell throws for
                     // value types.
-                    out1.Add((T)reader[0]);
+                    list.Add((T)reader[0]);
                 }
-                return out1;
+                return list;
             }
         }
         public virtual IList<T> GetList<T>(string text, params object[] parameters)
@@ -263,12 +261,12 @@ namespace Fennotor.Interop.UniV3.UserConnections
             {
                 if (reader.Read())
                 {
-                    var out1 = new Dictionary<string, object>();
+                    var dictionary = new Dictionary<string, object>();
                     for (int i = 0; i < reader.FieldCount; i++)
                     {
-                        out1.Add(reader.GetName(i), reader.GetValue(i));
+                        dictionary.Add(reader.GetName(i), reader.GetValue(i));
                     }
-                    return out1;
+                    return dictionary;
                 }
                 else
                 {
@@ -296,10 +294,10 @@ namespace Fennotor.Interop.UniV3.UserConnections
         {
             using (var reader = ExecuteReaderEx(text, parameters))
             {
-                var out1 = new DataTable();
-                out1.Load(reader);
+                var table = new DataTable();
+                table.Load(reader);
                 reader.Close();
-                return out1;
+                return table;
             }
         }
 

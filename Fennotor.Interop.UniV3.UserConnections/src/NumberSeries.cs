@@ -63,10 +63,10 @@ namespace Fennotor.Interop.UniV3.UserConnections
             // The update only takes effect while Neste still holds the number read, so two callers
             // never get the same number: the one whose update comes second gets -1. A missing row
             // or a NULL Neste gives -1, which no row holds, so -1 is returned.
-            int out1 = PeekNext();
-            if (Connection.Execute("UPDATE " + TableName + " SET Neste = @2 WHERE ID = @1 AND Neste = @3", ID, out1 + 1, out1) > 0)
+            int next = PeekNext();
+            if (Connection.Execute("UPDATE " + TableName + " SET Neste = @2 WHERE ID = @1 AND Neste = @3", ID, next + 1, next) > 0)
             {
-                return out1;
+                return next;
             }
             return -1;
         }

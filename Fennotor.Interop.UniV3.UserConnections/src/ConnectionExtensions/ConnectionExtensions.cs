@@ -207,7 +207,7 @@ namespace Fennotor.Interop.UniV3.UserConnections.ConnectionExtensions
             {
                 maps.Add(new Mapping<T>(map.Key, map.Value.Compile()));
             }
-            int out1 = 0;
+            int affected = 0;
             foreach (T source in sources)
             {
                 // Each source starts a new transaction on the shared connection; GetCommand
@@ -250,7 +250,7 @@ namespace Fennotor.Interop.UniV3.UserConnections.ConnectionExtensions
                     // If every value is null the column list is empty and the statement is invalid
                     // SQL.
                     string sql = string.Format("INSERT INTO {0} ({1}) VALUES ({2})", table, string.Join(",", names), string.Join(",", variables));
-                    out1 += connection.ExecuteEx(sql, values.ToArray());
+                    affected += connection.ExecuteEx(sql, values.ToArray());
                     tran.Commit();
                 }
                 catch
@@ -259,7 +259,7 @@ namespace Fennotor.Interop.UniV3.UserConnections.ConnectionExtensions
                     throw;
                 }
             }
-            return out1;
+            return affected;
         }
 
         /// <summary>
@@ -276,7 +276,7 @@ namespace Fennotor.Interop.UniV3.UserConnections.ConnectionExtensions
             {
                 maps.Add(new Mapping<T>(map.Key, map.Value.Compile()));
             }
-            int out1 = 0;
+            int affected = 0;
             foreach (T source in sources)
             {
                 var names = new List<string>();
@@ -287,7 +287,7 @@ namespace Fennotor.Interop.UniV3.UserConnections.ConnectionExtensions
                 if (id != null)
                 {
                     string where = string.Format("{0} = @ID", key);
-                    int il = 0;
+                    int parameterNumber = 0;
                     foreach (var map in maps)
                     {
                         var val = map.Map(source);
@@ -295,7 +295,7 @@ namespace Fennotor.Interop.UniV3.UserConnections.ConnectionExtensions
                         {
                             // Value parameters are @1, @2, ... and the key is @ID, so they cannot
                             // collide.
-                            string name = string.Format("@{0}", ++il);
+                            string name = string.Format("@{0}", ++parameterNumber);
                             names.Add(string.Format("{0} = {1}", map.Name, name));
                             values.Add(new KeyValuePair<string, object>(name, val));
                         }
@@ -309,11 +309,11 @@ namespace Fennotor.Interop.UniV3.UserConnections.ConnectionExtensions
                         {
                             cmd.Parameters.AddWithValue(val.Key, val.Value);
                         }
-                        out1 += cmd.ExecuteNonQuery();
+                        affected += cmd.ExecuteNonQuery();
                     }
                 }
             }
-            return out1;
+            return affected;
         }
 
         /// <summary>
@@ -370,10 +370,10 @@ namespace Fennotor.Interop.UniV3.UserConnections.ConnectionExtensions
                     inserts.Add(source);
                 }
             }
-            int out1 = 0;
-            out1 += connection.MassUpdate(table, key, mappings, updates, getKey);
-            out1 += connection.MassInsert(table, key, mappings, inserts, getNextId);
-            return out1;
+            int affected = 0;
+            affected += connection.MassUpdate(table, key, mappings, updates, getKey);
+            affected += connection.MassInsert(table, key, mappings, inserts, getNextId);
+            return affected;
         }
 
         #endregion
