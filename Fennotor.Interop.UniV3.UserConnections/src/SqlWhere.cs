@@ -70,17 +70,17 @@ namespace Fennotor.Interop.UniV3.UserConnections
                     relationalOperator = " AND ";
                     break;
             }
-            var sb = new List<string>();
+            var parts = new List<string>();
             if (Parent != null)
             {
                 // The parent's text is put in front in brackets, so chains are read left to right.
                 // For example Where("a").Or("b").And("c") gives (((a)) OR (b)) AND (c).
-                sb.Add(string.Format("({0})", Parent.ToString()));
+                parts.Add(string.Format("({0})", Parent.ToString()));
             }
             // Empty conditions give "()", which is invalid SQL, so ToString(true) still adds
             // WHERE.
-            sb.Add(string.Format("({0})", string.Join(" AND ", Conditions)));
-            return string.Join(relationalOperator, sb);
+            parts.Add(string.Format("({0})", string.Join(" AND ", Conditions)));
+            return string.Join(relationalOperator, parts);
         }
         public string ToString(bool includeKeyword)
         {
