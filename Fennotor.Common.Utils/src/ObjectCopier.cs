@@ -48,7 +48,7 @@ namespace Fennotor.Common.Utils
                 var src = pair.Key as PropertyInfo;
                 var dst = pair.Value as PropertyInfo;
 
-                var val = src.GetValue(sourceObject, null) ?? null;
+                var val = src.GetValue(sourceObject, null);
                 // With skipNull set, null source values leave the destination property unchanged
                 // instead of clearing it.
                 if (val != null || !skipNull)

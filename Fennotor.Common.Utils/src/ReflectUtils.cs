@@ -50,13 +50,13 @@ namespace Fennotor.Common.Utils
         /// </summary>
         public static object GetRelativeObject(object obj, string path)
         {
-            var nodes = path.ToString().Split(new[] { '.' });
+            var nodes = path.Split(new[] { '.' });
             return GetRelativeObject(obj, nodes);
         }
 
         public static void SetRelativeProperty(object obj, string path, object value)
         {
-            var nodes = path.ToString().Split(new[] { '.' });
+            var nodes = path.Split(new[] { '.' });
             // Resolves every node except the last. For a one-part path, the parent is obj itself.
             var preNode = GetRelativeObject(obj, nodes.Take(nodes.Length - 1));
             if (preNode == null) return;
