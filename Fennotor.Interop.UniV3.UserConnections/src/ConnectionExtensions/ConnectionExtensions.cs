@@ -127,8 +127,6 @@ namespace Fennotor.Interop.UniV3.UserConnections.ConnectionExtensions
         {
             var dt = connection.ExecuteDataTable(query);
             var sets = new List<Action<T, DataRow>>();
-            var item = Expression.Parameter(typeof(T), "Item");
-            var row = Expression.Parameter(typeof(DataRow), "DataRow");
 
             foreach (var map in mappings)
             {
